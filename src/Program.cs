@@ -77,7 +77,7 @@ namespace xRun
                 }
                 else
                 {
-                    ProcessArgs.Add(arg);
+                    ProcessArgs.Add(args[i]);
                 }
             }
             if (ProcessArgs.Count == 0)
