@@ -136,7 +136,14 @@ namespace xRun
                     // Arguments are joined with single spaces into one command-line string.
                     rest += " ";
                 }
-                rest += args[i];
+                string arg = args[i];
+                if (arg.Length == 0 || arg.IndexOfAny(new[] { ' ', '\t', '"' }) >= 0)
+                {
+                    // Quotes an empty argument or one with spaces or quotes so that it arrives whole:
+                    // backslashes before a quote or the closing quote are doubled, and each quote is escaped.
+                    arg = "\"" + Regex.Replace(Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
+                }
+                rest += arg;
             }
             Process.Start(proc, rest);
         }

@@ -34,9 +34,9 @@ public class ProgramTests : IDisposable
     [Fact]
     public void StartsProgramWithArgumentsAsTyped()
     {
-        string a = Path.Combine(Dir, "A.txt"), b = Path.Combine(Dir, "B.txt");
-        Run("touch", a, b);
-        Assert.True(Appears(a, b));
+        string a = Path.Combine(Dir, "A.txt"), b = Path.Combine(Dir, "B.txt"), c = Path.Combine(Dir, "With Space.txt");
+        Run("touch", a, b, c);
+        Assert.True(Appears(a, b, c));
     }
 
     [Fact]
