@@ -116,8 +116,7 @@ namespace xRun
             if (string.IsNullOrEmpty(WaitProcs)) { return; }
 
             // -wp takes a comma-separated list, and each name is waited for in turn.
-            string[] p = Regex.Split(WaitProcs, ",");
-            foreach (string proc in p)
+            foreach (string proc in Regex.Split(WaitProcs, ","))
             {
                 // Any directory part is dropped, because processes are matched by file name only.
                 string shortproc = Path.GetFileName(proc);
